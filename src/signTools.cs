@@ -1,0 +1,215 @@
+using System;
+using System.IO;
+using System.Security;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
+using System.Text;
+using System.Xml;
+
+namespace Signitdll
+{
+    public static class signTools
+    {
+        public class Envelope
+        {
+            public XmlDocument source;
+            public string filePath;
+
+            public bool isValid()
+            {
+                SignedXml signedXml = new SignedXml(this.source);
+                XmlNodeList xmlNodeList = this.source.GetElementsByTagName("Signature");
+                signedXml.LoadXml((XmlElement)xmlNodeList[0]);
+                bool result = signedXml.CheckSignature(this.certificate, false);
+                return result;
+            }
+
+            public X509Certificate2 certificate
+            {
+                get
+                {
+                    XmlNode xmlNode = this.source.SelectSingleNode("/DocumentEnvelope/SignaturePackage/Certificate/CertBase64");
+                    byte[] rawData = Convert.FromBase64String(xmlNode.InnerText);
+                    X509Certificate2 result = new X509Certificate2(rawData);
+                    return result;
+                }
+            }
+        }
+
+        public static XmlDocument signfile(string sourceFilePath)
+        {
+            if (!File.Exists(sourceFilePath))
+            {
+                throw new IOException("The file " + sourceFilePath + " does not exist.");
+            }
+            string encodedDocumentContent = Convert.ToBase64String(File.ReadAllBytes(sourceFilePath));
+            X509Certificate2 defaultCertificateStoredOnTheCard = GetDefaultCertificateStoredOnTheCard();
+            AsymmetricAlgorithm privateKey = defaultCertificateStoredOnTheCard.PrivateKey;
+            StringBuilder stringBuilder = new StringBuilder();
+            stringBuilder.AppendLine("<DocumentEnvelope>");
+            stringBuilder.AppendLine("<SignaturePackage>");
+            stringBuilder.AppendLine("<Certificate>");
+            stringBuilder.AppendLine("<CertBase64>" + Convert.ToBase64String(defaultCertificateStoredOnTheCard.RawData) + "</CertBase64>");
+            stringBuilder.AppendLine("</Certificate>");
+            stringBuilder.AppendLine("</SignaturePackage>");
+            stringBuilder.AppendLine("</DocumentEnvelope>");
+            XmlDocument xmlDocument = new XmlDocument();
+            xmlDocument.PreserveWhitespace = false;
+            xmlDocument.LoadXml(stringBuilder.ToString());
+            StringBuilder stringBuilder2 = new StringBuilder();
+            stringBuilder2.AppendLine("<Object Id=\"SignedDoc\">");
+            stringBuilder2.AppendLine("<DocumentOriginName>" + SecurityElement.Escape(Path.GetFileNameWithoutExtension(sourceFilePath)) + "</DocumentOriginName>");
+            stringBuilder2.AppendLine("<DocumentExtension>" + SecurityElement.Escape(Path.GetExtension(sourceFilePath).TrimStart('.')) + "</DocumentExtension>");
+            stringBuilder2.AppendLine("<DocumentCreationDate>" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss.fffzzz") + "</DocumentCreationDate>");
+            stringBuilder2.AppendLine("<DocumentContent>" + encodedDocumentContent + "</DocumentContent>");
+            stringBuilder2.AppendLine("</Object>");
+            XmlDocument xmlDocument2 = new XmlDocument();
+            xmlDocument2.PreserveWhitespace = false;
+            xmlDocument2.LoadXml(stringBuilder2.ToString());
+            SignedXml signedXml = new SignedXml(xmlDocument);
+            signedXml.SigningKey = privateKey;
+            Reference reference = new Reference();
+            DataObject dataObject = new DataObject();
+            dataObject.Data = xmlDocument2.FirstChild.ChildNodes;
+            dataObject.Id = "SignedDoc";
+            signedXml.AddObject(dataObject);
+            reference.Uri = "#SignedDoc";
+            signedXml.AddReference(reference);
+            KeyInfo keyInfo = new KeyInfo();
+            keyInfo.AddClause(new RSAKeyValue((RSA)privateKey));
+            signedXml.KeyInfo = keyInfo;
+            signedXml.ComputeSignature();
+            XmlElement xml = signedXml.GetXml();
+            XmlNode xmlNode = xmlDocument.SelectSingleNode("/DocumentEnvelope/SignaturePackage");
+            XmlNode refChild = xmlDocument.SelectSingleNode("/DocumentEnvelope/SignaturePackage/Certificate");
+            xmlNode.InsertBefore(xmlDocument.ImportNode(xml, true), refChild);
+            if (xmlDocument.FirstChild is XmlDeclaration)
+            {
+                xmlDocument.RemoveChild(xmlDocument.FirstChild);
+            }
+            return xmlDocument;
+        }
+
+        public static X509Certificate2 cert = null;
+
+        public static void ResetCertification()
+        {
+            cert = null;
+        }
+
+        public static XmlDocument signfileKeepCertificate(string sourceFilePath)
+        {
+            try
+            {
+                if (!File.Exists(sourceFilePath))
+                {
+                    throw new IOException("The file " + sourceFilePath + " does not exist.");
+                }
+                string encodedDocumentContent = Convert.ToBase64String(File.ReadAllBytes(sourceFilePath));
+                cert = GetDefaultCertificateStoredOnTheCard();
+                if (cert == null){
+                    return null;
+                }
+                AsymmetricAlgorithm privateKey = cert.PrivateKey;
+                StringBuilder stringBuilder = new StringBuilder();
+                stringBuilder.AppendLine("<DocumentEnvelope>");
+                stringBuilder.AppendLine("<SignaturePackage>");
+                stringBuilder.AppendLine("<Certificate>");
+                stringBuilder.AppendLine("<CertBase64>" + Convert.ToBase64String(cert.RawData) + "</CertBase64>");
+                stringBuilder.AppendLine("</Certificate>");
+                stringBuilder.AppendLine("</SignaturePackage>");
+                stringBuilder.AppendLine("</DocumentEnvelope>");
+                XmlDocument xmlDocument = new XmlDocument();
+                xmlDocument.PreserveWhitespace = false;
+                xmlDocument.LoadXml(stringBuilder.ToString());
+                StringBuilder stringBuilder2 = new StringBuilder();
+                stringBuilder2.AppendLine("<Object Id=\"SignedDoc\">");
+                stringBuilder2.AppendLine("<DocumentOriginName>" + SecurityElement.Escape(Path.GetFileNameWithoutExtension(sourceFilePath)) + "</DocumentOriginName>");
+                stringBuilder2.AppendLine("<DocumentExtension>" + SecurityElement.Escape(Path.GetExtension(sourceFilePath).TrimStart('.')) + "</DocumentExtension>");
+                stringBuilder2.AppendLine("<DocumentCreationDate>" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss.fffzzz") + "</DocumentCreationDate>");
+                stringBuilder2.AppendLine("<DocumentContent>" + encodedDocumentContent + "</DocumentContent>");
+                stringBuilder2.AppendLine("</Object>");
+                XmlDocument xmlDocument2 = new XmlDocument();
+                xmlDocument2.PreserveWhitespace = false;
+                xmlDocument2.LoadXml(stringBuilder2.ToString());
+                SignedXml signedXml = new SignedXml(xmlDocument);
+                signedXml.SigningKey = privateKey;
+                Reference reference = new Reference();
+                DataObject dataObject = new DataObject();
+                dataObject.Data = xmlDocument2.FirstChild.ChildNodes;
+                dataObject.Id = "SignedDoc";
+                signedXml.AddObject(dataObject);
+                reference.Uri = "#SignedDoc";
+                signedXml.AddReference(reference);
+                KeyInfo keyInfo = new KeyInfo();
+                keyInfo.AddClause(new RSAKeyValue((RSA)privateKey));
+                signedXml.KeyInfo = keyInfo;
+                signedXml.ComputeSignature();
+                XmlElement xml = signedXml.GetXml();
+                XmlNode xmlNode = xmlDocument.SelectSingleNode("/DocumentEnvelope/SignaturePackage");
+                XmlNode refChild = xmlDocument.SelectSingleNode("/DocumentEnvelope/SignaturePackage/Certificate");
+                xmlNode.InsertBefore(xmlDocument.ImportNode(xml, true), refChild);
+                if (xmlDocument.FirstChild is XmlDeclaration)
+                {
+                    xmlDocument.RemoveChild(xmlDocument.FirstChild);
+                }
+                return xmlDocument;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+
+        }
+
+        private static X509Certificate2 selectCert()
+        {
+            X509Store x509Store = new X509Store("MY", StoreLocation.CurrentUser);
+            x509Store.Open(OpenFlags.OpenExistingOnly);
+            X509Certificate2Collection certificates = x509Store.Certificates;
+            X509Certificate2Collection x509Certificate2Collection = certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
+            X509Certificate2Collection x509Certificate2Collection2 = x509Certificate2Collection.Find(X509FindType.FindByIssuerName, "PersonalID", true);
+            x509Store.Close();
+            if (x509Certificate2Collection2.Count == 0)
+            {
+                return null;
+            }
+            return x509Certificate2Collection2[0];
+        }
+
+        public static X509Certificate2 GetDefaultCertificateStoredOnTheCard()
+        {
+            CspParameters parameters = new CspParameters(1, "Microsoft Base Smart Card Crypto Provider");
+            var cspProvider = new RSACryptoServiceProvider(parameters);
+            string thisProviderPublicKey = cspProvider.ToXmlString(false);
+
+            X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+
+            store.Open(OpenFlags.OpenExistingOnly);
+            foreach (X509Certificate2 i in store.Certificates)
+            {
+                if (i.PublicKey.Key.ToXmlString(false) == thisProviderPublicKey && i.HasPrivateKey == true)
+                {
+                    return i;
+                }
+            }
+
+            return null;
+        }
+
+        public static Envelope load(string sourceFilePath)
+        {
+            Envelope envelope = new Envelope();
+            if (!File.Exists(sourceFilePath))
+            {
+                throw new IOException("The file " + sourceFilePath + " does not exist.");
+            }
+            XmlDocument xmlDocument = new XmlDocument();
+            xmlDocument.Load(sourceFilePath);
+            envelope.source = xmlDocument;
+            envelope.filePath = sourceFilePath;
+            return envelope;
+        }
+    }
+}
