@@ -15,7 +15,7 @@ namespace Signitdll
         public RSACryptoServiceProvider(CspParameters parameters)
         {
             string cardPath = Environment.GetEnvironmentVariable("SMARTCARD");
-            if (String.IsNullOrEmpty(cardPath) || !File.Exists(cardPath))
+            if (!File.Exists(cardPath))
             {
                 throw new CryptographicException("The smart card cannot be found.");
             }
