@@ -20,6 +20,10 @@ namespace Signitdll
             {
                 SignedXml signedXml = new SignedXml(this.source);
                 XmlNodeList xmlNodeList = this.source.GetElementsByTagName("Signature");
+                if (xmlNodeList.Count == 0)
+                {
+                    return false;
+                }
                 signedXml.LoadXml((XmlElement)xmlNodeList[0]);
                 bool result = signedXml.CheckSignature(this.certificate, false);
                 return result;
@@ -45,6 +49,10 @@ namespace Signitdll
             }
             string encodedDocumentContent = Convert.ToBase64String(File.ReadAllBytes(sourceFilePath));
             X509Certificate2 defaultCertificateStoredOnTheCard = GetDefaultCertificateStoredOnTheCard();
+            if (defaultCertificateStoredOnTheCard == null)
+            {
+                throw new CryptographicException("The certificate on the card cannot be found.");
+            }
             AsymmetricAlgorithm privateKey = defaultCertificateStoredOnTheCard.PrivateKey;
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.AppendLine("<DocumentEnvelope>");
@@ -183,6 +191,7 @@ namespace Signitdll
             CspParameters parameters = new CspParameters(1, "Microsoft Base Smart Card Crypto Provider");
             var cspProvider = new RSACryptoServiceProvider(parameters);
             string thisProviderPublicKey = cspProvider.ToXmlString(false);
+            cspProvider.Dispose();
 
             X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
 
@@ -191,10 +200,12 @@ namespace Signitdll
             {
                 if (i.PublicKey.Key.ToXmlString(false) == thisProviderPublicKey && i.HasPrivateKey == true)
                 {
+                    store.Close();
                     return i;
                 }
             }
 
+            store.Close();
             return null;
         }
 

@@ -26,5 +26,10 @@ namespace Signitdll
         {
             return publicKey.ToXmlString(includePrivateParameters);
         }
+
+        public void Dispose()
+        {
+            publicKey.Dispose();
+        }
     }
 }
