@@ -173,17 +173,17 @@ namespace Signitdll
 
         private static X509Certificate2 selectCert()
         {
-            X509Store x509Store = new X509Store("MY", StoreLocation.CurrentUser);
-            x509Store.Open(OpenFlags.OpenExistingOnly);
-            X509Certificate2Collection certificates = x509Store.Certificates;
-            X509Certificate2Collection x509Certificate2Collection = certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
-            X509Certificate2Collection x509Certificate2Collection2 = x509Certificate2Collection.Find(X509FindType.FindByIssuerName, "PersonalID", true);
-            x509Store.Close();
-            if (x509Certificate2Collection2.Count == 0)
+            X509Store store = new X509Store("MY", StoreLocation.CurrentUser);
+            store.Open(OpenFlags.OpenExistingOnly);
+            X509Certificate2Collection certificates = store.Certificates;
+            X509Certificate2Collection validCertificates = certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
+            X509Certificate2Collection personalIdCertificates = validCertificates.Find(X509FindType.FindByIssuerName, "PersonalID", true);
+            store.Close();
+            if (personalIdCertificates.Count == 0)
             {
                 return null;
             }
-            return x509Certificate2Collection2[0];
+            return personalIdCertificates[0];
         }
 
         public static X509Certificate2 GetDefaultCertificateStoredOnTheCard()
@@ -196,12 +196,12 @@ namespace Signitdll
             X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
 
             store.Open(OpenFlags.OpenExistingOnly);
-            foreach (X509Certificate2 i in store.Certificates)
+            foreach (X509Certificate2 certificate in store.Certificates)
             {
-                if (i.PublicKey.Key.ToXmlString(false) == thisProviderPublicKey && i.HasPrivateKey == true)
+                if (certificate.PublicKey.Key.ToXmlString(false) == thisProviderPublicKey && certificate.HasPrivateKey == true)
                 {
                     store.Close();
-                    return i;
+                    return certificate;
                 }
             }
 
