@@ -25,8 +25,7 @@ namespace Signitdll
                     return false;
                 }
                 signedXml.LoadXml((XmlElement)xmlNodeList[0]);
-                bool result = signedXml.CheckSignature(this.certificate, false);
-                return result;
+                return signedXml.CheckSignature(this.certificate, false);
             }
 
             public X509Certificate2 certificate
@@ -35,8 +34,7 @@ namespace Signitdll
                 {
                     XmlNode xmlNode = this.source.SelectSingleNode("/DocumentEnvelope/SignaturePackage/Certificate/CertBase64");
                     byte[] rawData = Convert.FromBase64String(xmlNode.InnerText);
-                    X509Certificate2 result = new X509Certificate2(rawData);
-                    return result;
+                    return new X509Certificate2(rawData);
                 }
             }
         }
@@ -175,8 +173,7 @@ namespace Signitdll
         {
             X509Store store = new X509Store("MY", StoreLocation.CurrentUser);
             store.Open(OpenFlags.OpenExistingOnly);
-            X509Certificate2Collection certificates = store.Certificates;
-            X509Certificate2Collection validCertificates = certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
+            X509Certificate2Collection validCertificates = store.Certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
             X509Certificate2Collection personalIdCertificates = validCertificates.Find(X509FindType.FindByIssuerName, "PersonalID", true);
             store.Close();
             if (personalIdCertificates.Count == 0)
